@@ -49,7 +49,7 @@ public static partial class Utils
             valid = false;
             // TakeWhile stops at the first configured object whose every '|' part matches the name
             // or command; with no "objects" key valid stays true and the process is always added.
-            foreach (var details in ((List<Dictionary<string, object>>)value).TakeWhile(_ => !valid))
+            foreach (var details in ((List<object>)value).Cast<Dictionary<string, object>>().TakeWhile(_ => !valid))
             {
                 // Split into at most two parts, so "name|cmd|x" yields "name" and "cmd|x"; the
                 // second part is compared whole.
@@ -146,18 +146,9 @@ public static partial class Utils
                 var details = new Dictionary<string, object> { { "system.process.name", array2[0] }, { "status", "Down" } };
                 if (array2.Length > 1)
                 {
-                    // details is freshly built with only name and status, so this check is never
-                    // true and system.process is always set to the name alone.
-                    if (details.ContainsKey("system.process.command"))
-                    {
-                        details["system.process.command"] = array2[1];
-                        details["system.process"] = details["system.process.name"] + "|" +
-                                                    details["system.process.command"];
-                    }
-                    else
-                    {
-                        details["system.process"] = details["system.process.name"];
-                    }
+                    details["system.process.command"] = array2[1];
+                    details["system.process"] = details["system.process.name"] + "|" +
+                                                details["system.process.command"];
                 }
                 else
                 {
@@ -175,16 +166,9 @@ public static partial class Utils
                 var details = new Dictionary<string, object> { { "system.process.name", array3[0] }, { "status", "Down" } };
                 if (array3.Length > 1)
                 {
-                    if (details.ContainsKey("system.process.command"))
-                    {
-                        details["system.process.command"] = array3[1];
-                        details["system.process"] = details["system.process.name"] + "|" +
-                                                    details["system.process.command"];
-                    }
-                    else
-                    {
-                        details["system.process"] = details["system.process.name"];
-                    }
+                    details["system.process.command"] = array3[1];
+                    details["system.process"] = details["system.process.name"] + "|" +
+                                                details["system.process.command"];
                 }
                 else
                 {
@@ -236,12 +220,12 @@ public static partial class Utils
         var num2 = (seconds - (num * 24 * 60 * 60)) / (60 * 60);
         var num3 = (seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60)) / 60;
         seconds = seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60) - (num3 * 60);
-        // Plural is chosen by "> 0", so 1 prints " 1 days" and 0 prints " 0 day"; the result
+        // Plural is chosen by "> 1", so 1 prints " 1 day" and 2 prints " 2 days"; the result
         // starts with a space.
-        return new StringBuilder().Append(num > 0 ? $" {num} days" : $" {num} day")
-            .Append(num2 > 0 ? $" {num2} hours" : $" {num2} hour")
-            .Append(num3 > 0 ? $" {num3} minutes" : $" {num3} minute")
-            .Append(seconds > 0 ? $" {seconds} seconds" : $" {seconds} second").ToString();
+        return new StringBuilder().Append(num > 1 ? $" {num} days" : $" {num} day")
+            .Append(num2 > 1 ? $" {num2} hours" : $" {num2} hour")
+            .Append(num3 > 1 ? $" {num3} minutes" : $" {num3} minute")
+            .Append(seconds > 1 ? $" {seconds} seconds" : $" {seconds} second").ToString();
     }
 
     public static bool IsNotEmpty(this string value)

@@ -26,6 +26,55 @@ public class UtilsTests
     }
 
     [Fact]
+    public void AddProcessKeepsConfiguredProcessesOnce()
+    {
+        var context = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
+            """{"objects":[{"object.name":"java"},{"object.name":"sqlservr|-sMSSQL"}]}""")!.JsonToDictionary();
+        var objects = new Dictionary<string, object> { ["objects"] = new List<Dictionary<string, object>>() };
+
+        Utils.AddProcess(context, "sqlservr.exe", "sqlservr.exe -sMSSQLSERVER", objects);
+        Utils.AddProcess(context, "SQLSERVR.EXE", "sqlservr.exe -sMSSQLSERVER", objects);
+        Utils.AddProcess(context, "sqlservr.exe", "", objects);
+        Utils.AddProcess(context, "notepad.exe", "", objects);
+        Utils.AddProcess([], "notepad.exe", "", objects);
+
+        Assert.Equal(["sqlservr.exe|sqlservr.exe -sMSSQLSERVER", "notepad.exe"],
+            ((List<Dictionary<string, object>>)objects["objects"]).Select(o => o["object.name"]));
+    }
+
+    [Fact]
+    public void SetProcessStatusMetricsReportsMissingObjectsDown()
+    {
+        var context = new Dictionary<string, object>
+        {
+            ["objects"] = new List<object>
+            {
+                new Dictionary<string, object> { ["object.name"] = "svc|run.exe -x" },
+                new Dictionary<string, object> { ["object.name"] = "name|command" },
+                new Dictionary<string, object> { ["object.name"] = "solo" }
+            }
+        };
+        var found = new Dictionary<string, object>
+            { ["system.process.name"] = "run.exe", ["system.process.command"] = "run.exe -x" };
+        var down = new List<Dictionary<string, object>>
+        {
+            new() { ["system.process.name"] = "name", ["status"] = "Down", ["system.process.command"] = "command",
+                ["system.process"] = "name|command" },
+            new() { ["system.process.name"] = "solo", ["status"] = "Down", ["system.process"] = "solo" }
+        };
+
+        var metrics = new Dictionary<string, object>();
+        Utils.SetProcessStatusMetrics(new Dictionary<string, object> { ["1"] = found }, context, metrics);
+        Assert.Equal("svc", found["system.process.name"]);
+        Assert.Equal([found, ..down], (List<Dictionary<string, object>>)metrics["system.process"]);
+
+        Utils.SetProcessStatusMetrics([], context, metrics);
+        var allDown = (List<Dictionary<string, object>>)metrics["system.process"];
+        Assert.Equal("svc|run.exe -x", allDown[0]["system.process"]);
+        Assert.Equal(down, allDown.Skip(1));
+    }
+
+    [Fact]
     public void RemoveSensitiveFieldsStripsCredentialsFromACopy()
     {
         var profile = new Dictionary<string, object> { ["id"] = 1L, ["username"] = "u", ["password"] = "p" };
@@ -38,6 +87,16 @@ public class UtilsTests
         var flat = new Dictionary<string, object> { ["username"] = "u", ["password"] = "p", ["port"] = 5985 };
         Assert.Equal(new Dictionary<string, object> { ["port"] = 5985 }, Utils.RemoveSensitiveFields(flat));
         Assert.Equal(3, flat.Count);
+    }
+
+    [Fact]
+    public void FormatDurationAndFormatTimePluraliseAboveOne()
+    {
+        Assert.Equal(" 1 day 1 hour 1 minute 1 second", Utils.FormatDuration(90061));
+        Assert.Equal(" 2 days 2 hours 2 minutes 2 seconds", Utils.FormatDuration(180122));
+        Assert.Equal(" 0 day 0 hour 0 minute 0 second", Utils.FormatDuration(0));
+        Assert.Equal("1 day 1 hour 1 minute 1 second", Utils.FormatTime(90061));
+        Assert.Equal("0 day 2 hours 0 minute 2 seconds", Utils.FormatTime(7202));
     }
 
     [Fact]
