@@ -5,8 +5,6 @@ namespace Zenrerix.SDK;
 /// </summary>
 public class Logger(string path)
 {
-    private readonly object _lock = new();
-
     public void Debug(string message) => Write("DEBUG", message);
 
     public void Warn(string message) => Write("WARN", message);
@@ -20,6 +18,6 @@ public class Logger(string path)
 
     private void Write(string level, string message)
     {
-        lock (_lock) File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
+        File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
     }
 }

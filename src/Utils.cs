@@ -142,7 +142,7 @@ public static partial class Utils
                 }
 
                 // No discovered process carried this command, so the configured object is reported
-                // as a synthetic Down entry named by its first part.
+                // as a synthetic Down entry named by its first part, with its command if it has one.
                 var details = new Dictionary<string, object> { { "system.process.name", array2[0] }, { "status", "Down" } };
                 if (array2.Length > 1)
                 {
