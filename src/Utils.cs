@@ -220,12 +220,11 @@ public static partial class Utils
         var num2 = (seconds - (num * 24 * 60 * 60)) / (60 * 60);
         var num3 = (seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60)) / 60;
         seconds = seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60) - (num3 * 60);
-        // Plural is chosen by "> 1", so 1 prints " 1 day" and 2 prints " 2 days"; the result
-        // starts with a space.
-        return new StringBuilder().Append(num > 1 ? $" {num} days" : $" {num} day")
-            .Append(num2 > 1 ? $" {num2} hours" : $" {num2} hour")
-            .Append(num3 > 1 ? $" {num3} minutes" : $" {num3} minute")
-            .Append(seconds > 1 ? $" {seconds} seconds" : $" {seconds} second").ToString();
+        // AppendMulti pluralises only above 1, as in FormatTime; the result starts with a space.
+        return new StringBuilder().Append($" {num} day{AppendMulti(num)}")
+            .Append($" {num2} hour{AppendMulti(num2)}")
+            .Append($" {num3} minute{AppendMulti(num3)}")
+            .Append($" {seconds} second{AppendMulti(seconds)}").ToString();
     }
 
     public static bool IsNotEmpty(this string value)
