@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -392,9 +393,9 @@ public static partial class Utils
 
         if (type == typeof(int) || type == typeof(long) || type == typeof(double))
         {
-            // double.ToString can produce forms JSON does not accept, such as "NaN" or a comma
-            // decimal under some cultures, and then Parse throws.
-            return JsonDocument.Parse(value.ToString()!).RootElement.Clone();
+            // Formatted invariantly; a double can still give "NaN", which JSON does not accept, and
+            // then Parse throws.
+            return JsonDocument.Parse(Convert.ToString(value, CultureInfo.InvariantCulture)!).RootElement.Clone();
         }
 
         if (type == typeof(string))
@@ -673,7 +674,7 @@ public static partial class Utils
     }
 
 
-    [GeneratedRegex("\\d+")]
+    [GeneratedRegex(@"^\d+$")]
     private static partial Regex CreateNumberRegex();
 
     [GeneratedRegex(@"^\d+\.\d+$")]

@@ -197,7 +197,7 @@ public sealed class WinRMClient : IDisposable
                     ComputerName = _target,
                     Credential = credentials,
                     Port = _port,
-                    OperationTimeout = _timeout,
+                    OperationTimeout = _timeout * 1000,
                     AuthenticationMechanism = AuthenticationMechanism.Negotiate
                 };
 
@@ -256,9 +256,16 @@ public sealed class WinRMClient : IDisposable
         }
         catch (Exception exception)
         {
-            // Thrown exceptions are only logged and not added to Errors. The method then returns
-            // whatever output was assigned, usually empty.
+            // Thrown exceptions are logged and recorded as MD059. The method then returns whatever
+            // output was assigned, usually empty.
             _logger?.Fatal("Error " + exception.Message + " occured while executing " + command);
+
+            Errors.Add(new Dictionary<string, string>
+            {
+                { "error", exception.ToString() },
+                { "error.code", "MD059" },
+                { "message", "failed to execute command [" + command + "] on target " + _target }
+            });
         }
 
         return output;
@@ -294,7 +301,8 @@ public sealed class WinRMClient : IDisposable
             };
 
             // A new instance per profile keeps a failed attempt's runspace and Errors out of the
-            // next attempt.
+            // next attempt; the previous one is released first.
+            connection.Dispose();
             connection = new WinRMClient();
 
             connection = connection.GetConnection(temp, false, logger);

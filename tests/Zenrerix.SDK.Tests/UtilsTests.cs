@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -14,8 +15,10 @@ public class UtilsTests
         Utils.ExtractMetricValue(metrics, "3.5", "7", "c");
         Utils.ExtractMetricValue(metrics, "n/a", "7", "d");
         Utils.ExtractMetricValue(metrics, "n/a", "n/a", "e");
+        Utils.ExtractMetricValue(metrics, (object)"v2", (object)"5", "f");
 
-        Assert.Equal(new Dictionary<string, object> { ["a"] = 12.0, ["b"] = 5.0, ["c"] = 3.5, ["d"] = 7.0 }, metrics);
+        Assert.Equal(new Dictionary<string, object> { ["a"] = 12.0, ["b"] = 5.0, ["c"] = 3.5, ["d"] = 7.0, ["f"] = 5.0 },
+            metrics);
     }
 
     [Fact]
@@ -138,6 +141,11 @@ public class UtilsTests
 
         Assert.Equal(json, JsonSerializer.Serialize(map.ObjectToDictionary()));
         Assert.Throws<NotSupportedException>(() => new Dictionary<string, object> { ["f"] = 1f }.ObjectToDictionary());
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-US") { NumberFormat = { NumberDecimalSeparator = "," } };
+        Assert.Equal(json, JsonSerializer.Serialize(map.ObjectToDictionary()));
+        CultureInfo.CurrentCulture = culture;
     }
 
     [Fact]
