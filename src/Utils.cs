@@ -217,14 +217,14 @@ public static partial class Utils
     {
         // Splits seconds into days, hours, minutes and seconds, e.g. 90061 gives 1 day, 1 hour, 1
         // minute, 1 second.
-        var num = seconds / (24 * 60 * 60);
-        var num2 = (seconds - (num * 24 * 60 * 60)) / (60 * 60);
-        var num3 = (seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60)) / 60;
-        seconds = seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60) - (num3 * 60);
+        var days = seconds / (24 * 60 * 60);
+        var hours = (seconds - (days * 24 * 60 * 60)) / (60 * 60);
+        var minutes = (seconds - (days * 24 * 60 * 60) - (hours * 60 * 60)) / 60;
+        seconds = seconds - (days * 24 * 60 * 60) - (hours * 60 * 60) - (minutes * 60);
         // AppendMulti pluralises only above 1, as in FormatTime; the result starts with a space.
-        return new StringBuilder().Append($" {num} day{AppendMulti(num)}")
-            .Append($" {num2} hour{AppendMulti(num2)}")
-            .Append($" {num3} minute{AppendMulti(num3)}")
+        return new StringBuilder().Append($" {days} day{AppendMulti(days)}")
+            .Append($" {hours} hour{AppendMulti(hours)}")
+            .Append($" {minutes} minute{AppendMulti(minutes)}")
             .Append($" {seconds} second{AppendMulti(seconds)}").ToString();
     }
 
@@ -460,37 +460,37 @@ public static partial class Utils
 
     public static string FormatTime(long seconds)
     {
-        var num = seconds / (24 * 60 * 60);
-        var num2 = (seconds - (num * 24 * 60 * 60)) / (60 * 60);
-        var num3 = (seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60)) / 60;
-        var diff = seconds - (num * 24 * 60 * 60) - (num2 * 60 * 60) - (num3 * 60);
+        var days = seconds / (24 * 60 * 60);
+        var hours = (seconds - (days * 24 * 60 * 60)) / (60 * 60);
+        var minutes = (seconds - (days * 24 * 60 * 60) - (hours * 60 * 60)) / 60;
+        var diff = seconds - (days * 24 * 60 * 60) - (hours * 60 * 60) - (minutes * 60);
         var str = new StringBuilder();
-        if (num > 0)
+        if (days > 0)
         {
             // AppendMulti pluralises only above 1, so 3661 gives "0 day 1 hour 1 minute 1 second".
-            str.Append($" {num} day{AppendMulti(num)}");
+            str.Append($" {days} day{AppendMulti(days)}");
         }
         else
         {
-            str.Append($" {num} day");
+            str.Append($" {days} day");
         }
 
-        if (num2 > 0)
+        if (hours > 0)
         {
-            str.Append($" {num2} hour{AppendMulti(num2)}");
+            str.Append($" {hours} hour{AppendMulti(hours)}");
         }
         else
         {
-            str.Append($" {num2} hour");
+            str.Append($" {hours} hour");
         }
 
-        if (num3 > 0)
+        if (minutes > 0)
         {
-            str.Append($" {num3} minute{AppendMulti(num3)}");
+            str.Append($" {minutes} minute{AppendMulti(minutes)}");
         }
         else
         {
-            str.Append($" {num3} minute");
+            str.Append($" {minutes} minute");
         }
 
         if (diff > 0)
