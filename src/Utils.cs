@@ -77,21 +77,21 @@ public static partial class Utils
             return;
         }
 
-        var details2 = new Dictionary<string, object> { { "object.type", "system.process" } };
+        var processObject = new Dictionary<string, object> { { "object.type", "system.process" } };
         if (!string.IsNullOrEmpty(processCommand))
         {
-            details2["object.name"] = processName + "|" + processCommand;
+            processObject["object.name"] = processName + "|" + processCommand;
         }
         else
         {
-            details2["object.name"] = processName;
+            processObject["object.name"] = processName;
         }
 
         // Duplicates are judged by object.name only, ignoring case, so a second call for the same
         // name and command adds nothing.
-        if (!ContainValues(details2, (List<Dictionary<string, object>>)objects["objects"]))
+        if (!ContainValues(processObject, (List<Dictionary<string, object>>)objects["objects"]))
         {
-            ((List<Dictionary<string, object>>)objects["objects"]).Add(details2);
+            ((List<Dictionary<string, object>>)objects["objects"]).Add(processObject);
         }
     }
 
@@ -105,30 +105,30 @@ public static partial class Utils
     public static void SetProcessStatusMetrics(Dictionary<string, object> objects, Dictionary<string, object> context,
         Dictionary<string, object> metrics)
     {
-        var array = new List<Dictionary<string, object>>();
+        var processes = new List<Dictionary<string, object>>();
         // With no discovered processes every configured object is reported Down.
         if (objects.Count > 0)
         {
-            array.AddRange(objects.Values.Cast<Dictionary<string, object>>());
+            processes.AddRange(objects.Values.Cast<Dictionary<string, object>>());
             foreach (var item in (List<object>)context["objects"])
             {
-                var array2 = GetStringValue((Dictionary<string, object>)item, "object.name").Split("|");
+                var parts = GetStringValue((Dictionary<string, object>)item, "object.name").Split("|");
                 var added = false;
-                foreach (var process in array)
+                foreach (var process in processes)
                 {
                     try
                     {
                         // Only objects given as "name|command" can match; a process whose command
                         // differs, or that has no command key, is skipped (a missing key throws
                         // and is swallowed).
-                        if (array2.Length <= 1 || process["system.process.command"].ToString() != array2[1])
+                        if (parts.Length <= 1 || process["system.process.command"].ToString() != parts[1])
                         {
                             continue;
                         }
 
                         // The configured name overrides the discovered one so the reported name is
                         // the one the user set up.
-                        process["system.process.name"] = array2[0];
+                        process["system.process.name"] = parts[0];
                         added = true;
                     }
                     catch
@@ -144,10 +144,10 @@ public static partial class Utils
 
                 // No discovered process carried this command, so the configured object is reported
                 // as a synthetic Down entry named by its first part, with its command if it has one.
-                var details = new Dictionary<string, object> { { "system.process.name", array2[0] }, { "status", "Down" } };
-                if (array2.Length > 1)
+                var details = new Dictionary<string, object> { { "system.process.name", parts[0] }, { "status", "Down" } };
+                if (parts.Length > 1)
                 {
-                    details["system.process.command"] = array2[1];
+                    details["system.process.command"] = parts[1];
                     details["system.process"] = details["system.process.name"] + "|" +
                                                 details["system.process.command"];
                 }
@@ -156,18 +156,18 @@ public static partial class Utils
                     details["system.process"] = details["system.process.name"];
                 }
 
-                array.Add(details);
+                processes.Add(details);
             }
         }
         else
         {
-            foreach (var item3 in (List<object>)context["objects"])
+            foreach (var item in (List<object>)context["objects"])
             {
-                var array3 = GetStringValue(item3 as Dictionary<string, object>, "object.name").Split("|");
-                var details = new Dictionary<string, object> { { "system.process.name", array3[0] }, { "status", "Down" } };
-                if (array3.Length > 1)
+                var parts = GetStringValue(item as Dictionary<string, object>, "object.name").Split("|");
+                var details = new Dictionary<string, object> { { "system.process.name", parts[0] }, { "status", "Down" } };
+                if (parts.Length > 1)
                 {
-                    details["system.process.command"] = array3[1];
+                    details["system.process.command"] = parts[1];
                     details["system.process"] = details["system.process.name"] + "|" +
                                                 details["system.process.command"];
                 }
@@ -176,11 +176,11 @@ public static partial class Utils
                     details["system.process"] = details["system.process.name"];
                 }
 
-                array.Add(details);
+                processes.Add(details);
             }
         }
 
-        metrics["system.process"] = array;
+        metrics["system.process"] = processes;
         metrics["correlation.metrics"] = new List<string> { "system.process.network.connection" };
     }
 
@@ -196,17 +196,17 @@ public static partial class Utils
             foreach (var item in (List<object>)value)
             {
                 var dictionary = item as Dictionary<string, object>;
-                foreach (var text in Constants.SensitiveFields)
+                foreach (var field in Constants.SensitiveFields)
                 {
-                    dictionary?.Remove(text);
+                    dictionary?.Remove(field);
                 }
             }
         }
         else
         {
-            foreach (var text2 in Constants.SensitiveFields)
+            foreach (var field in Constants.SensitiveFields)
             {
-                context?.Remove(text2);
+                context?.Remove(field);
             }
         }
 
