@@ -447,10 +447,10 @@ public static partial class Utils
                 metrics);
             tags.Add("vendor:Microsoft Corporation");
             // For a value like "Version 15.2 (Build 1118.7)" this yields the tag "build:1118.7".
-            var array2 = SplitN(item, "(", 2);
-            if (array2.Length > 1)
+            var parts = SplitN(item, "(", 2);
+            if (parts.Length > 1)
             {
-                tags.Add("build:" + array2[1].Replace(")", "").Replace("Build", "").Trim());
+                tags.Add("build:" + parts[1].Replace(")", "").Replace("Build", "").Trim());
             }
 
             metrics["system.tags"] = tags;
@@ -517,14 +517,14 @@ public static partial class Utils
         // value1; otherwise value2 is used and the key is left unset if it does not parse.
         if (CreateNumericRegex().IsMatch(value1.Trim()))
         {
-            if (double.TryParse(value1, out var valueD))
+            if (double.TryParse(value1, out var number))
             {
-                metrics[key] = valueD;
+                metrics[key] = number;
             }
         }
-        else if (double.TryParse(value2, out var double2))
+        else if (double.TryParse(value2, out var fallback))
         {
-            metrics[key] = double2;
+            metrics[key] = fallback;
         }
     }
 

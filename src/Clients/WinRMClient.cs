@@ -293,7 +293,7 @@ public sealed class WinRMClient : IDisposable
         {
             // The context values for ip, port and timeout override any same-named keys in the
             // profile copy.
-            var temp = new Dictionary<string, object>(credentialProfile)
+            var profileContext = new Dictionary<string, object>(credentialProfile)
             {
                 ["object.ip"] = context["object.ip"],
                 ["port"] = context["port"],
@@ -305,13 +305,13 @@ public sealed class WinRMClient : IDisposable
             connection.Dispose();
             connection = new WinRMClient();
 
-            connection = connection.GetConnection(temp, false, logger);
+            connection = connection.GetConnection(profileContext, false, logger);
 
             if (connection.Init() is false) continue;
             // The first profile that connects wins. If none does, result gets no profile keys and
             // the last failed client is returned.
-            result["object.credential.profile"] = temp["id"];
-            result["credential.profile.name"] = temp["credential.profile.name"];
+            result["object.credential.profile"] = profileContext["id"];
+            result["credential.profile.name"] = profileContext["credential.profile.name"];
             break;
         }
 
