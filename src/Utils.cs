@@ -9,8 +9,7 @@ public static partial class Utils
 {
     public static void ExtractMetricValue(Dictionary<string, object> metrics, object value1, object value2, string key)
     {
-        if (CreateNumberRegex().IsMatch(value1.ToString()?.Trim() ?? string.Empty)
-            || CreateDecimalRegex().IsMatch(value1.ToString()?.Trim() ?? string.Empty))
+        if (CreateNumericRegex().IsMatch(value1.ToString()?.Trim() ?? string.Empty))
         {
             metrics[key] = ToDouble(value1.ToString());
             return;
@@ -673,12 +672,6 @@ public static partial class Utils
         return command.Trim().Replace("~", "").Replace("^", "").Replace("@#$", "").Replace("#@#", "").Replace("#", "").Replace("@", "");
     }
 
-
-    [GeneratedRegex(@"^\d+$")]
-    private static partial Regex CreateNumberRegex();
-
-    [GeneratedRegex(@"^\d+\.\d+$")]
-    private static partial Regex CreateDecimalRegex();
 
     [GeneratedRegex(@"^\d+(\.\d+)?$")]
     private static partial Regex CreateNumericRegex();
